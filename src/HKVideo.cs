@@ -261,9 +261,9 @@ namespace NVRMP4
             }
             finally
             {
-                // Runs on every exit path, including the early returns after a failed login, so
-                // logout is also called with -1 and its error then replaces the earlier ErrorMsg.
-                if (!CHCNetSDK.NET_DVR_Logout(m_lUserID))
+                // Runs on every exit path; only a user that logged in is logged out, so a failed
+                // login keeps its own ErrorMsg.
+                if (m_lUserID >= 0 && !CHCNetSDK.NET_DVR_Logout(m_lUserID))
                 {
                     iErrorCode = CHCNetSDK.NET_DVR_GetLastError();
                     ErrorMsg = "NET_DVR_Logout failed, error code= " + iErrorCode;
