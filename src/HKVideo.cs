@@ -361,8 +361,8 @@ namespace NVRMP4
             arguments.Add("-i");
             arguments.Add(QuoteArgument(video));
             arguments.Add("-r");
-            // One frame every 10 seconds, written as eight-digit numbered JPEGs such as
-            // 00000001.jpg at best JPEG quality.
+            // One frame every 10 seconds, written into SavePath as eight-digit numbered JPEGs
+            // such as 00000001.jpg at best JPEG quality.
             arguments.Add("0.1");
 
             arguments.Add("-q:v");
@@ -370,7 +370,7 @@ namespace NVRMP4
 
             arguments.Add("-f");
             arguments.Add("image2");
-            arguments.Add(@"E:\image\%08d.jpg");
+            arguments.Add(QuoteArgument(GetFullPath("%08d.jpg")));
 
             var instruct = string.Join(" ", arguments);
 
