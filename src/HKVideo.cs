@@ -515,6 +515,10 @@ namespace NVRMP4
                 if (Directory.Exists(hk.SavePath))
                 {
                     DirectoryInfo dirInfo = new DirectoryInfo(hk.SavePath);
+                    foreach (FileInfo info in dirInfo.GetFiles())
+                    {
+                        info.Delete();
+                    }
                 }
             }
             catch (Exception ex)
