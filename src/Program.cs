@@ -35,7 +35,7 @@ namespace NVRMP4
         /// </summary>
         /// <param name="model">录像参数</param>
         /// <param name="args">命令及参数，文件名相对于录像保存路径</param>
-        /// <returns>0成功，1失败</returns>
+        /// <returns>0成功，1失败，2命令不对(已输出用法)</returns>
         public static int Run(HKModel model, string[] args)
         {
             if (!Start(model, out HKVideo video))
