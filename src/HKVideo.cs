@@ -181,11 +181,15 @@ namespace NVRMP4
                 Marshal.StructureToPtr(NET_DVR_SET_TRANS_TYPE, intValuePtr, false);
                 // The transfer type is written into a 4-byte unmanaged buffer because the SDK
                 // control call takes its input as a pointer plus length; the value 2 is passed as
-                // it stands.
-                if (!CHCNetSDK.NET_DVR_PlayBackControl_V40(m_lDownHandle, CHCNetSDK.NET_DVR_SET_TRANS_TYPE, intValuePtr, 4, IntPtr.Zero, ref iOutValue))
+                // it stands, and the buffer is freed once the call returns.
+                bool setTransType = CHCNetSDK.NET_DVR_PlayBackControl_V40(m_lDownHandle, CHCNetSDK.NET_DVR_SET_TRANS_TYPE, intValuePtr, 4, IntPtr.Zero, ref iOutValue);
+                Marshal.FreeHGlobal(intValuePtr);
+                if (!setTransType)
                 {
                     iErrorCode = CHCNetSDK.NET_DVR_GetLastError();
                     ErrorMsg = "NET_DVR_SET_TRANS_TYPE failed, error code= " + iErrorCode;
+                    CHCNetSDK.NET_DVR_StopGetFile(m_lDownHandle);
+                    m_lDownHandle = -1;
                     timeGo = 0;
                     return false;
                 }
@@ -204,10 +208,10 @@ namespace NVRMP4
                     {
                         //下载进度
                         int nPos = 0;
-                        // Polls until the SDK reports 100 or more; any reported value of 100 or
-                        // above ends the loop, so 100 means finished and 200 means a network
-                        // failure, and both are checked after the loop.
-                        while (nPos < 100)
+                        // Polls until the SDK reports 100 or more, or a negative value when the
+                        // call fails; 100 means finished, 200 a network failure and a negative
+                        // value a failed call, all checked after the loop.
+                        while (nPos >= 0 && nPos < 100)
                         {
                             nPos = CHCNetSDK.NET_DVR_GetDownloadPos(m_lDownHandle);
                             // Polls every 2 seconds until 90 percent, then every 0.5 seconds so
@@ -232,12 +236,19 @@ namespace NVRMP4
                             success = true;
                             break;
                         }
-                        // After a network failure the handle is cleared and the next attempt calls
-                        // PLAYSTART again with m_lDownHandle at -1.
+                        // After a network failure the download is stopped and its handle cleared,
+                        // so no further attempt is made on it.
                         if (nPos == 200)
                         {
+                            CHCNetSDK.NET_DVR_StopGetFile(m_lDownHandle);
                             m_lDownHandle = -1;
                             ErrorMsg = $"第{i + 1}次 The downloading is abnormal for the abnormal network!";
+                            break;
+                        }
+                        if (nPos < 0)
+                        {
+                            iErrorCode = CHCNetSDK.NET_DVR_GetLastError();
+                            ErrorMsg = $"第{i + 1}次 NET_DVR_GetDownloadPos failed, error code= {iErrorCode}";
                         }
                     }
                 }
@@ -247,6 +258,12 @@ namespace NVRMP4
                 timeGo = stopWatch.ElapsedMilliseconds;
                 if (!success)
                 {
+                    // A download that did not finish is stopped, so later downloads are not refused.
+                    if (m_lDownHandle >= 0)
+                    {
+                        CHCNetSDK.NET_DVR_StopGetFile(m_lDownHandle);
+                        m_lDownHandle = -1;
+                    }
                     return false;
                 }
 
@@ -443,11 +460,11 @@ namespace NVRMP4
                 // redirected but never read.
                 p.BeginErrorReadLine();
                 p.WaitForExit();
+                // FFmpeg exits with 0 only when the job succeeded.
+                bool exitOk = p.ExitCode == 0;
                 p.Close();
                 p.Dispose();
-                // Returns true whenever the process starts and exits, whatever FFmpeg's exit code
-                // was.
-                return true;
+                return exitOk;
             }
             catch (Exception)
             {

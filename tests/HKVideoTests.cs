@@ -108,6 +108,21 @@ namespace NVRMP4.Tests
             Assert.False(File.Exists(Save("d.mp4")));
         }
 
+        [Fact]
+        public void AFailedDownloadDoesNotRefuseTheNext()
+        {
+            Assert.True(Program.Start(model, out HKVideo video));
+            Assert.False(video.HKDownLoad(Save("no/d.mp4"), new DateTime(2026, 12, 13, 10, 0, 0), new DateTime(2026, 12, 13, 10, 5, 0), out _));
+            Assert.StartsWith("第3次 NET_DVR_PLAYSTART failed", video.ErrorMsg);
+            Assert.True(video.HKDownLoad(Save("d.mp4"), new DateTime(2026, 12, 13, 10, 0, 0), new DateTime(2026, 12, 13, 10, 5, 0), out _));
+        }
+
+        [Fact]
+        public void FfmpegReportsAFailedJob()
+        {
+            Assert.StartsWith("失败", Run("transcode", "missing.ps", "m.mp4").Item2);
+        }
+
         [Theory]
         [InlineData("transcode v.mp4 fast.mp4", "fast.mp4")]
         [InlineData("transcode2 v.mp4 slow.mp4", "slow.mp4")]
