@@ -236,12 +236,10 @@ namespace NVRMP4
                             success = true;
                             break;
                         }
-                        // After a network failure the download is stopped and its handle cleared,
-                        // so no further attempt is made on it.
+                        // After a network failure no further attempt is made; the download is
+                        // stopped below like any other that did not finish.
                         if (nPos == 200)
                         {
-                            CHCNetSDK.NET_DVR_StopGetFile(m_lDownHandle);
-                            m_lDownHandle = -1;
                             ErrorMsg = $"第{i + 1}次 The downloading is abnormal for the abnormal network!";
                             break;
                         }
