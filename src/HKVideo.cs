@@ -176,9 +176,9 @@ namespace NVRMP4
                     return false;
                 }
                 uint iOutValue = 0;
-                int NET_DVR_SET_TRANS_TYPE = 2;
+                int iTransType = 2;
                 IntPtr intValuePtr = Marshal.AllocHGlobal(4);
-                Marshal.StructureToPtr(NET_DVR_SET_TRANS_TYPE, intValuePtr, false);
+                Marshal.StructureToPtr(iTransType, intValuePtr, false);
                 // The transfer type is written into a 4-byte unmanaged buffer because the SDK
                 // control call takes its input as a pointer plus length; the value 2 is passed as
                 // it stands, and the buffer is freed once the call returns.
