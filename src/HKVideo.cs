@@ -559,13 +559,13 @@ namespace NVRMP4
                 }
                 foreach (var fileName in fileNames)
                 {
-                    string formName = Path.Combine(hk.SavePath, fileName);
+                    string fromName = Path.Combine(hk.SavePath, fileName);
                     string toName = Path.Combine(strdir, fileName);
-                    if (File.Exists(formName))
+                    if (File.Exists(fromName))
                     {
                         // Overwrites an earlier backup with the same name; names with no file in
                         // the save folder are skipped.
-                        File.Copy(formName, toName, true);
+                        File.Copy(fromName, toName, true);
                     }
                 }
             }
